@@ -69,6 +69,9 @@ namespace SmartSave
             // them too.
             if (SaveSystem.HasSessionFlag(SaveSystemSessionFlags.Client | SaveSystemSessionFlags.InMemory))
                 return false;
+            // No save and no timer progress while a world is loading or waiting for a reset check.
+            if (SaveSystem.HasSessionFlag(SaveSystemSessionFlags.WorldLoad | SaveSystemSessionFlags.WaitingForResetCheck))
+                return false;
             __instance.m_saveTimer += dt;
             float overdue = __instance.m_saveTimer - Game.m_saveInterval;
             if (overdue <= 0f) return false;
@@ -79,6 +82,8 @@ namespace SmartSave
             // With too little disk space the timer is pushed back 300 s, so the next try comes
             // later instead of on every frame.
             if (!ZNet.instance.EnoughDiskSpaceAvailable(out var _)) { __instance.m_saveTimer -= 300f; return false; }
+            // The timer is reset before the save calls, so the next save counts from now.
+            __instance.m_saveTimer = 0f;
             if (_message.Value) Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, "Autosaving...", 0, null);
             __instance.SavePlayerProfile(true, false);
             ZNet.instance.Save(false, true, true);

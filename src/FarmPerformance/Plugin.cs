@@ -1,0 +1,7 @@
+using FentetorCore;
+
+namespace FarmPerformance;
+
+public class Plugin : FentetorModule
+{
+}

@@ -1,0 +1,7 @@
+using FentetorCore;
+
+namespace FogReducer;
+
+public class Plugin : FentetorModule
+{
+}

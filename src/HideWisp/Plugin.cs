@@ -1,0 +1,7 @@
+using FentetorCore;
+
+namespace HideWisp;
+
+public class Plugin : FentetorModule
+{
+}

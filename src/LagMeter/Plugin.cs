@@ -1,0 +1,7 @@
+using FentetorCore;
+
+namespace LagMeter;
+
+public class Plugin : FentetorModule
+{
+}

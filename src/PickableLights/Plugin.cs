@@ -1,0 +1,7 @@
+using FentetorCore;
+
+namespace PickableLights;
+
+public class Plugin : FentetorModule
+{
+}

@@ -1,0 +1,12 @@
+// Stand-in for the game's Heightmap: here only its biome names.
+using UnityEngine;
+
+public class Heightmap : MonoBehaviour
+{
+    [System.Flags]
+    public enum Biome
+    {
+        None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16,
+        AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512
+    }
+}

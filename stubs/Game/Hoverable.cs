@@ -1,0 +1,6 @@
+// Stand-in for the game's Hoverable: something that shows a text when the player looks at it.
+public interface Hoverable
+{
+    string GetHoverText();
+    string GetHoverName();
+}

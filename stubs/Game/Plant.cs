@@ -1,0 +1,19 @@
+// Stand-in for the game's Plant: a crop or sapling, updated in rounds by the game.
+using UnityEngine;
+
+public class Plant : MonoBehaviour
+{
+    // The time of the plant's last update; 0 before the first.
+    public float m_updateTime;
+    // How many updates the plant got.
+    public int m_updates;
+
+    // One round: a plant whose last update is more than 10 s old is skipped, and stays skipped,
+    // since its update time is never moved on again.
+    public void SUpdate(float time)
+    {
+        if (m_updateTime > 0f && time - m_updateTime > 10f) return;
+        m_updateTime = time;
+        m_updates++;
+    }
+}
