@@ -44,6 +44,13 @@ sealed class World : ILogListener, IDisposable
     return this;
   }
 
+  // The game started again on the same config folder.
+  public World Restart()
+  {
+    Clean();
+    return Start();
+  }
+
   // A checkbox of the plug-in, switched while it runs.
   public void Switch(string module, bool on) => Plugin.Config["Modules", module].BoxedValue = on;
 
