@@ -22,4 +22,8 @@ public class Character : MonoBehaviour
 
     // Called by the physics each step while touching a collider; notes the contact.
     public void OnCollisionStay(Collision collision) { m_lastCollision = collision; }
+
+    // Whether the character is inside a dungeon or cave; a test sets it.
+    public bool m_inInterior;
+    public bool InInterior() => m_inInterior;
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's EnvMan: the environment, here the wind.
+// Stand-in for the game's EnvMan: the environment, here the wind, the fog and the light.
 using UnityEngine;
 
 public class EnvMan : MonoBehaviour
@@ -12,4 +12,19 @@ public class EnvMan : MonoBehaviour
 
     public Vector3 GetWindDir() => m_windDir;
     public float GetWindIntensity() => m_windIntensity;
+
+    // The sun, and the environment now set; a test sets them.
+    public Light m_dirLight;
+    public EnvSetup m_currentEnv = new EnvSetup();
+
+    // Each frame the game sets the current environment (here as full day).
+    public void Update() => SetEnv(m_currentEnv, 1f, 0f, 0f, 0f, Time.deltaTime);
+
+    // Sets the fog density, the ambient light and the sun from the environment's day values.
+    public void SetEnv(EnvSetup env, float dayInt, float nightInt, float morningInt, float eveningInt, float dt)
+    {
+        RenderSettings.fogDensity = env.m_fogDensityDay;
+        RenderSettings.ambientLight = env.m_ambColorDay;
+        if (m_dirLight != null) m_dirLight.intensity = env.m_lightIntensityDay;
+    }
 }

@@ -33,4 +33,8 @@ public class Player : Humanoid
 
     // Called once the player has come into the world.
     public void OnSpawned() { m_spawned = true; }
+
+    // The biome the player is in; a test sets it.
+    public Heightmap.Biome m_currentBiome;
+    public Heightmap.Biome GetCurrentBiome() => m_currentBiome;
 }
