@@ -52,10 +52,17 @@ public class QuietCleanupTests : IDisposable
     Assert.Equal(GarbageCollector.Mode.Manual, GarbageCollector.GCMode);
     Assert.True(world.Logged("Automatic cleanup held back"));
     Hold(100);
-    world.Frames(1);
+    world.Frames(3);
     Assert.False(world.Logged("Cleaned up"));
     _junk = null;
-    world.Frames(40);
+    // Frames from the first collection step to the log: one step a frame.
+    int collections = GC.CollectionCount(0), frames = 0;
+    for (int i = 0; i < 60 && !world.Logged("Cleaned up"); i++)
+    {
+      world.Frames(1);
+      if (GC.CollectionCount(0) > collections) frames++;
+    }
+    Assert.Equal(3, frames);
     var done = Regex.Match(string.Join("\n", world.Log), @"Cleaned up \(nobody playing\): (\d+) to (\d+) MB in use, 3 frames, \d+ ms of work, slowest frame 17 ms");
     Assert.True(done.Success);
     Assert.True(int.Parse(done.Groups[1].Value) - int.Parse(done.Groups[2].Value) >= 90);
