@@ -16,4 +16,19 @@ public class Plant : MonoBehaviour
         m_updateTime = time;
         m_updates++;
     }
+
+    // What the plant grows into, the effect it plays as it grows up, and its view.
+    public GameObject[] m_grownPrefabs = new GameObject[0];
+    public EffectList m_growEffect = new EffectList();
+    public ZNetView m_nview;
+
+    public void Awake() { m_nview = GetComponent<ZNetView>(); }
+
+    // Grown up: the grow effect plays, one of the grown prefabs is made in its place and the plant goes.
+    public void Grow()
+    {
+        m_growEffect.Create(transform.position, transform.rotation);
+        UnityEngine.Object.Instantiate(m_grownPrefabs[Random.Range(0, m_grownPrefabs.Length)], transform.position, transform.rotation);
+        UnityEngine.Object.Destroy(gameObject);
+    }
 }
