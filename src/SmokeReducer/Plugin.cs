@@ -61,12 +61,12 @@ namespace SmokeReducer
                     new AcceptableValueRange<int>(0, 100)));
             // The puff cap has no handler because BeforeSpawn reads it on every spawn.
             _intervalMultiplier.SettingChanged += (_, _) => ApplyAll();
-            _cookingSmoke.SettingChanged += (_, _) => ApplyAllStations();
+            _cookingSmoke.SettingChanged += (_, _) => ApplyAllStations(_cookingSmoke.Value);
             AshlandsFire.Bind(Config);
             BuildSmoke.Bind(Config);
             Bees.Bind(Config);
-            // Patching comes before the scans; the scans catch fires, scenes and hives that woke
-            // before the patches were in place.
+            // Patching comes before the scans; the scans catch spawners, stations, fires, scenes
+            // and hives that woke before the patches were in place.
             PatchModule(typeof(Plugin));
             PatchModule(typeof(AshlandsFire));
             PatchModule(typeof(BuildSmoke));
@@ -74,15 +74,20 @@ namespace SmokeReducer
             AshlandsFire.ScanLoaded();
             BuildSmoke.ScanLoaded();
             Bees.ApplyAll();
+            ApplyAll();
+            ApplyAllStations(_cookingSmoke.Value);
             Logger.LogInfo($"Smoke puffs x1/{_intervalMultiplier.Value:0.#}, max {_maxSmoke.Value}, cooking steam {_cookingSmoke.Value}%.");
         }
 
-        // puts back what the fire, building smoke and bee modules changed
+        // puts back what the spawners, stations, fire, building smoke and bee modules changed
         private void OnDestroy()
         {
             AshlandsFire.Restore();
             BuildSmoke.Restore();
             Bees.Restore();
+            foreach (var spawner in SmokeSpawner.Instances)
+                if (spawner != null && Originals.TryGetValue(spawner, out var original)) spawner.m_interval = original.Interval;
+            ApplyAllStations(100);
         }
 
         // every spawner's interval, scaled from the one it woke with
@@ -130,35 +135,35 @@ namespace SmokeReducer
             // Destroyed stations compare equal to null in Unity and are dropped here.
             Stations.RemoveAll(s => s == null);
             Stations.Add(__instance);
-            ApplyStation(__instance);
+            ApplyStation(__instance, _cookingSmoke.Value);
         }
 
-        private static void ApplyAllStations()
+        private static void ApplyAllStations(int percent)
         {
             Stations.RemoveAll(s => s == null);
-            foreach (var station in Stations) ApplyStation(station);
+            foreach (var station in Stations) ApplyStation(station, percent);
         }
 
-        private static void ApplyStation(CookingStation station)
+        private static void ApplyStation(CookingStation station, int percent)
         {
             if (station == null || station.m_slots == null) return;
             foreach (var slot in station.m_slots)
-                if (slot != null) Scale(slot.GetComponent<ParticleSystem>());
+                if (slot != null) Scale(slot.GetComponent<ParticleSystem>(), percent);
             if (station.m_donePS != null)
-                foreach (var ps in station.m_donePS) Scale(ps);
+                foreach (var ps in station.m_donePS) Scale(ps, percent);
             if (station.m_burntPS != null)
-                foreach (var ps in station.m_burntPS) Scale(ps);
+                foreach (var ps in station.m_burntPS) Scale(ps, percent);
         }
 
         // fewer pieces, same lifetime: the size and how far each one rises stay as they were
-        private static void Scale(ParticleSystem ps)
+        private static void Scale(ParticleSystem ps, int percent)
         {
             if (ps == null) return;
             var e = ps.emission;
             var original = OriginalRates.GetValue(ps, p => new OriginalRate { Rate = p.emission.rateOverTimeMultiplier });
             // Example: a rate of 10 with the setting at 50 gives 5. At 0 the station emits nothing
             // over time.
-            e.rateOverTimeMultiplier = original.Rate * _cookingSmoke.Value / 100f;
+            e.rateOverTimeMultiplier = original.Rate * percent / 100f;
         }
 
         private sealed class Original
