@@ -8,10 +8,8 @@ using Xunit;
 
 namespace Tests;
 
-public class QuietCleanupTests : IDisposable
+public class QuietCleanupTests
 {
-  public void Dispose() => Menu.m_visible = InventoryGui.m_visible = StoreGui.m_visible = false;
-
   // Memory in use until dropped; made in its own method so no hidden copy stays on a test's frame.
   byte[] _junk;
   void Hold(int mb) => _junk = new byte[mb << 20];
@@ -22,19 +20,7 @@ public class QuietCleanupTests : IDisposable
   {
     var world = new World().Tick("Quiet Cleanup");
     (SystemInfo.graphicsDeviceType, SystemInfo.systemMemorySize) = (device, ram);
-    InventoryGui.m_visible = how.Contains("inventory");
-    Menu.m_visible = how.Contains("menu");
-    StoreGui.m_visible = how.Contains("store");
-    new GameObject("map").AddComponent<Minimap>().m_mode = how.Contains("map") ? Minimap.MapMode.Large : Minimap.MapMode.Small;
-    Player.m_localPlayer = null;
-    if (!how.Contains("nobody"))
-    {
-      var p = Player.m_localPlayer = new GameObject("player").AddComponent<Player>();
-      (p.m_sitting, p.m_inBed, p.m_teleporting, p.m_inAttack) = (how.Contains("sitting"), how.Contains("bed"), how.Contains("teleporting"), how.Contains("attack"));
-      if (how.Contains("steering")) p.m_controlledShip = new GameObject("ship").AddComponent<Ship>();
-      if (!how.Contains("still")) p.m_currentVel = new Vector3(1, 0, 0);
-      if (how.Contains("chased")) new GameObject("wolf").AddComponent<BaseAI>().m_targetCreature = p;
-    }
+    World.Scene(how);
     // The baseline is taken at start, so garbage left by earlier tests goes first.
     GC.Collect();
     GC.WaitForPendingFinalizers();

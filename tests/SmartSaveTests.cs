@@ -6,31 +6,15 @@ namespace Tests;
 
 public class SmartSaveTests : IDisposable
 {
-  public void Dispose()
-  {
-    Menu.m_visible = InventoryGui.m_visible = StoreGui.m_visible = false;
-    SaveSystem.m_sessionFlags = SaveSystemSessionFlags.None;
-  }
+  public void Dispose() => SaveSystem.m_sessionFlags = SaveSystemSessionFlags.None;
 
   // The game, the network and a player in the state named by the words in how (moving unless
   // "still"), then the start and 200 frames (3.3 s).
   static Game Start(World world, string how)
   {
-    InventoryGui.m_visible = how.Contains("inventory");
-    Menu.m_visible = how.Contains("menu");
-    StoreGui.m_visible = how.Contains("store");
     var game = new GameObject("game").AddComponent<Game>();
     new GameObject("znet").AddComponent<ZNet>();
-    new GameObject("map").AddComponent<Minimap>().m_mode = how.Contains("map") ? Minimap.MapMode.Large : Minimap.MapMode.Small;
-    Player.m_localPlayer = null;
-    if (!how.Contains("nobody"))
-    {
-      var p = Player.m_localPlayer = new GameObject("player").AddComponent<Player>();
-      (p.m_sitting, p.m_inBed, p.m_attached, p.m_inAttack) = (how.Contains("sitting"), how.Contains("bed"), how.Contains("attached"), how.Contains("attack"));
-      if (how.Contains("steering")) p.m_controlledShip = new GameObject("ship").AddComponent<Ship>();
-      if (!how.Contains("still")) p.m_currentVel = new Vector3(1, 0, 0);
-      if (how.Contains("chased")) new GameObject("wolf").AddComponent<BaseAI>().m_targetCreature = p;
-    }
+    World.Scene(how);
     world.Start().Frames(200);
     return game;
   }

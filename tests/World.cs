@@ -67,6 +67,26 @@ sealed class World : ILogListener, IDisposable
 
   public bool Logged(string text) => Log.Exists(line => line.Contains(text));
 
+  // The screens open and a local player in the state named by the words in how: "nobody" for no
+  // player; "inventory", "menu", "store", "map"; "sitting", "bed", "teleporting", "attached",
+  // "attack", "steering", "chased"; moving unless "still".
+  public static void Scene(string how)
+  {
+    InventoryGui.m_visible = how.Contains("inventory");
+    Menu.m_visible = how.Contains("menu");
+    StoreGui.m_visible = how.Contains("store");
+    new GameObject("map").AddComponent<Minimap>().m_mode = how.Contains("map") ? Minimap.MapMode.Large : Minimap.MapMode.Small;
+    Player.m_localPlayer = null;
+    if (how.Contains("nobody"))
+      return;
+    var p = Player.m_localPlayer = new GameObject("player").AddComponent<Player>();
+    (p.m_sitting, p.m_inBed, p.m_teleporting, p.m_attached, p.m_inAttack) =
+      (how.Contains("sitting"), how.Contains("bed"), how.Contains("teleporting"), how.Contains("attached"), how.Contains("attack"));
+    if (how.Contains("steering")) p.m_controlledShip = new GameObject("ship").AddComponent<Ship>();
+    if (!how.Contains("still")) p.m_currentVel = new Vector3(1, 0, 0);
+    if (how.Contains("chased")) new GameObject("wolf").AddComponent<BaseAI>().m_targetCreature = p;
+  }
+
   public void Dispose()
   {
     BepInEx.Logging.Logger.Listeners.Remove(this);
@@ -80,6 +100,7 @@ sealed class World : ILogListener, IDisposable
     new Harmony("tests").UnpatchAll();
     Chainloader.PluginInfos.Clear();
     UnityInput.Current.Held.Clear();
+    Menu.m_visible = InventoryGui.m_visible = StoreGui.m_visible = false;
     AppDomain.CurrentDomain.SetData("fentetor.modpack.seeded", null);
   }
 }
