@@ -101,6 +101,8 @@ sealed class World : ILogListener, IDisposable
     Chainloader.PluginInfos.Clear();
     UnityInput.Current.Held.Clear();
     Menu.m_visible = InventoryGui.m_visible = StoreGui.m_visible = false;
+    // The game's singletons that are no engine objects outlive Engine.Reset.
+    (WorldGenerator.instance, ZDOMan.instance) = (null, null);
     AppDomain.CurrentDomain.SetData("fentetor.modpack.seeded", null);
   }
 }
