@@ -131,14 +131,7 @@ namespace UnityEngine
         public void SetTexture(int id, Texture value) => m_values[id] = value;
     }
 
-    public class Sprite : Object { }
-
     public class Texture : Object { }
-
-    public class Texture2D : Texture
-    {
-        public Texture2D(int width, int height) { }
-    }
 
     // Per-renderer values that override the material's.
     public sealed class MaterialPropertyBlock
