@@ -42,13 +42,14 @@ public class LagMeterTests
     using var world = Meter(30);
     var player = new GameObject("player").AddComponent<Player>();
     player.transform.position = new Vector3(10, 0, 20);
+    player.m_inInterior = true;
     Player.m_localPlayer = player;
     world.Start().Frames(12, 0.1f);
     string report = Assert.Single(Reports(world));
     Assert.Contains("Heaviest: Scripts (game and mods)", report);
     Assert.Contains("Slowest mods: Slow Mod", report);
     Assert.Contains("Counters: main thread", report);
-    Assert.Contains("Context: at 10, 20; 0 objects, 0 pieces (0 near), 1 characters, 1 players", report);
+    Assert.Contains("Context: at 10, 20, inside; 0 objects, 0 pieces (0 near), 1 characters, 1 players", report);
   }
 
   [Fact]

@@ -145,6 +145,7 @@ public class Plugin : FentetorModule
     {
       X = at.x,
       Z = at.z,
+      Interior = player != null && player.InInterior(),
       Ship = player != null && (player.GetControlledShip() != null || player.GetStandingOnShip() != null),
       Teleporting = player != null && player.IsTeleporting(),
       Objects = ZNetScene.instance != null ? ZNetScene.instance.m_instances.Count : 0,
@@ -181,7 +182,7 @@ public class Plugin : FentetorModule
     text.Append("\nSystems: " + Heaviest(slots.Select(slot => (slot.name, slot.ms))));
     text.Append("\nSlowest mods: " + Heaviest(s.Timers.Select(timer => (Mods[timer.Key].Metadata.Name, timer.Value))));
     text.Append("\nCounters: " + string.Join(", ", Counters.All.Select(counter => counter.Label + " " + (counter.Time ? $"{s.Counters[counter.Key]:0.00} ms" : $"{s.Counters[counter.Key]:0}"))));
-    text.Append($"\nContext: at {c.X:0}, {c.Z:0}{(c.Biome != "" ? " in " + c.Biome : "")}{(c.Ship ? ", on a ship" : "")}{(c.Teleporting ? ", teleporting" : "")}{(c.Open != "" ? ", open: " + c.Open : "")}; ");
+    text.Append($"\nContext: at {c.X:0}, {c.Z:0}{(c.Biome != "" ? " in " + c.Biome : "")}{(c.Interior ? ", inside" : "")}{(c.Ship ? ", on a ship" : "")}{(c.Teleporting ? ", teleporting" : "")}{(c.Open != "" ? ", open: " + c.Open : "")}; ");
     text.Append($"{c.Objects} objects, {c.Pieces} pieces ({c.PiecesNear} near), {c.Characters} characters, {c.Players} players, {c.Ais} creatures, {c.Smoke} smoke puffs, ");
     text.Append($"{c.LightsOn} lights on ({c.ShadowLights} with shadows), {c.ParticleSystems} particle systems, {c.Plants} plants.");
     return text.ToString();
