@@ -9,7 +9,8 @@ namespace Tests;
 public class FarmPerformanceTests
 {
   // The scene's prefabs: an onion sapling with sparkles, which grows into an onion crop, and a
-  // raspberry bush no plant grows into. Each has a renderer casting two-sided shadows.
+  // raspberry bush no plant grows into. Each has a renderer casting two-sided shadows. Like the
+  // game's prefabs they are not in the scene: they stand under an object that is off.
   static (GameObject plant, GameObject crop, GameObject berry) Prefabs()
   {
     var onion = new GameObject("Onion");
@@ -21,6 +22,10 @@ public class FarmPerformanceTests
     plant.GetComponent<Plant>().m_grownPrefabs = new[] { crop };
     plant.GetComponent<Plant>().m_growEffect.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = new GameObject("vfx_sparkle") } };
     new GameObject("scene").AddComponent<ZNetScene>().m_prefabs.AddRange(new[] { plant, crop, berry });
+    var assets = new GameObject("prefabs");
+    assets.SetActive(false);
+    foreach (var prefab in new[] { plant, crop, berry })
+      prefab.transform.SetParent(assets.transform);
     return (plant, crop, berry);
   }
 
@@ -71,13 +76,18 @@ public class FarmPerformanceTests
   [InlineData("berry", ShadowCastingMode.TwoSided)]
   public void PlantsAndCropsCastNoShadowsTillSwitchedOff(string kind, ShadowCastingMode seen)
   {
-    using var world = new World();
+    using var world = new World().Tick("Farm Performance", false);
     var (plant, crop, berry) = Prefabs();
+    var prefab = kind == "plant" ? plant : kind == "crop" ? crop : berry;
     world.Start();
-    var made = Object.Instantiate(kind == "plant" ? plant : kind == "crop" ? crop : berry);
+    var loaded = Object.Instantiate(prefab);
+    world.Switch("Farm Performance", true);
+    var made = Object.Instantiate(prefab);
+    Assert.Equal(seen, Shadows(loaded.transform));
     Assert.Equal(seen, Shadows(made.transform));
 
     world.Switch("Farm Performance", false);
+    Assert.Equal(ShadowCastingMode.TwoSided, Shadows(loaded.transform));
     Assert.Equal(ShadowCastingMode.TwoSided, Shadows(made.transform));
   }
 

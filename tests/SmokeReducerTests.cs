@@ -83,11 +83,12 @@ public class SmokeReducerTests
   [Fact]
   public void TurnsSmokeDownAndBackWhenSwitchedOff()
   {
-    using var world = new World().Start();
+    using var world = new World().Tick("Smoke Reducer", false).Start();
     var wall = new GameObject("wall");
     var other = Ps(wall, "bees").gameObject;
     wall.AddComponent<WearNTear>();
     Build();
+    world.Switch("Smoke Reducer", true);
     AssertReduced();
     Assert.True(other.activeSelf);
     world.Switch("Smoke Reducer", false);

@@ -41,6 +41,11 @@ public class Plugin : FentetorModule
     _frame = -1;
     _secondEnds = 0f;
     PatchModule(typeof(Plugin));
+    // The plants and crops already loaded woke before the patch.
+    foreach (Plant plant in FindObjectsOfType<Plant>())
+      PlantShadows(plant);
+    foreach (Pickable pickable in FindObjectsOfType<Pickable>())
+      CropShadows(pickable);
   }
 
   // Runs the plants and crops left for this frame, as many as it has turns.

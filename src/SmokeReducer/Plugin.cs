@@ -23,7 +23,7 @@ namespace SmokeReducer
             SmokeSpawner, Original> Originals = new();
         private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<
             ParticleSystem, OriginalRate> OriginalRates = new();
-        // stations seen waking; destroyed ones are dropped each time the list is used
+        // stations seen waking or found at the start; destroyed ones are dropped each time the list is used
         private static readonly List<CookingStation> Stations = new();
 
         // migration from the welravan.valheim.* config file of versions before the rename
@@ -75,6 +75,8 @@ namespace SmokeReducer
             BuildSmoke.ScanLoaded();
             Bees.ApplyAll();
             ApplyAll();
+            foreach (var station in FindObjectsOfType<CookingStation>())
+                if (!Stations.Contains(station)) Stations.Add(station);
             ApplyAllStations(_cookingSmoke.Value);
             Logger.LogInfo($"Smoke puffs x1/{_intervalMultiplier.Value:0.#}, max {_maxSmoke.Value}, cooking steam {_cookingSmoke.Value}%.");
         }
