@@ -6,7 +6,7 @@ namespace Tests;
 
 public class FogReducerTests
 {
-  static readonly string[] Names = { "Meadows", "Black Forest", "Swamp", "Mountains", "Plains", "Mistlands", "Ashlands", "Deep North" };
+  static readonly string[] Names = { "Meadows", "Black Forest", "Swamp", "Mountains", "Plains", "Mistlands", "Ashlands", "Deep North", "Ocean" };
 
   // The game's own values: fog 0.02, ambient 0.4, sun 1.2.
   static EnvMan Build(Heightmap.Biome biome, bool inside = false)
@@ -51,7 +51,8 @@ public class FogReducerTests
   [InlineData(Heightmap.Biome.Swamp, false, 0.3f, 0.6f)]
   [InlineData(Heightmap.Biome.DeepNorth, false, 0.8f, 1.6f)]
   [InlineData(Heightmap.Biome.Mountain, true, 0.05f, 0.8f)]
-  [InlineData(Heightmap.Biome.Ocean, false, 1f, 1f)]
+  [InlineData(Heightmap.Biome.Ocean, false, 0.9f, 1.8f)]
+  [InlineData(Heightmap.Biome.None, false, 1f, 1f)]
   public void ThePlayersBiomeOrCaveHazeSetsTheFogAndItsBiomeTheLight(Heightmap.Biome biome, bool inside, float fog, float light)
   {
     using var world = new World();

@@ -10,9 +10,10 @@ namespace FogReducer;
 // 100% everywhere is the game's own look.
 public class Plugin : FentetorModule
 {
-  // The same biomes and names as Spawner Restore lists; _fog and _brightness follow this order.
-  static readonly Heightmap.Biome[] Biomes = { Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain, Heightmap.Biome.Plains, Heightmap.Biome.Mistlands, Heightmap.Biome.AshLands, Heightmap.Biome.DeepNorth };
-  static readonly string[] BiomeNames = { "Meadows", "Black Forest", "Swamp", "Mountains", "Plains", "Mistlands", "Ashlands", "Deep North" };
+  // The same biomes and names as Spawner Restore lists, and the Ocean; _fog and _brightness follow
+  // this order.
+  static readonly Heightmap.Biome[] Biomes = { Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain, Heightmap.Biome.Plains, Heightmap.Biome.Mistlands, Heightmap.Biome.AshLands, Heightmap.Biome.DeepNorth, Heightmap.Biome.Ocean };
+  static readonly string[] BiomeNames = { "Meadows", "Black Forest", "Swamp", "Mountains", "Plains", "Mistlands", "Ashlands", "Deep North", "Ocean" };
   static readonly ConfigEntry<float>[] _fog = new ConfigEntry<float>[Biomes.Length];
   static readonly ConfigEntry<float>[] _brightness = new ConfigEntry<float>[Biomes.Length];
   static ConfigEntry<float> _mist, _heatBlur, _caveHaze;
@@ -62,7 +63,7 @@ public class Plugin : FentetorModule
     Player player = Player.m_localPlayer;
     if (player != null)
     {
-      // A biome not in the list (the Ocean) keeps the game's own fog and light.
+      // A biome not in the list keeps the game's own fog and light.
       int i = Array.IndexOf(Biomes, player.GetCurrentBiome());
       float fog = player.InInterior() ? _caveHaze.Value : i >= 0 ? _fog[i].Value : 100f;
       RenderSettings.fogDensity *= fog / 100f;
