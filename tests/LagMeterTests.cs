@@ -44,12 +44,19 @@ public class LagMeterTests
     player.transform.position = new Vector3(10, 0, 20);
     player.m_inInterior = true;
     Player.m_localPlayer = player;
+    var env = new GameObject("env").AddComponent<EnvMan>();
+    (env.m_dayFraction, env.m_currentEnv.m_name) = (0.25f, "Rain");
+    var ps = new GameObject("fire").AddComponent<ParticleSystem>();
+    ps.particleCount = 7;
+    ps.gameObject.AddComponent<Rigidbody>();
+    new GameObject("rock").AddComponent<Rigidbody>().m_sleeping = true;
     world.Start().Frames(12, 0.1f);
     string report = Assert.Single(Reports(world));
     Assert.Contains("Heaviest: Scripts (game and mods)", report);
     Assert.Contains("Slowest mods: Slow Mod", report);
-    Assert.Contains("Counters: main thread", report);
-    Assert.Contains("Context: at 10, 20, inside; 0 objects, 0 pieces (0 near), 1 characters, 1 players", report);
+    Assert.Matches(@"Counters: main thread [\d.]+ ms \(peak [\d.]+ ms\)", report);
+    Assert.Contains("Context: at 10, 20, Rain at 0.25 of the day, inside; 0 objects, 0 pieces (0 near), 1 characters, 1 players", report);
+    Assert.Contains("1 particle systems (7 particles), 1 bodies awake", report);
   }
 
   [Fact]

@@ -141,10 +141,13 @@ public class Plugin : FentetorModule
   {
     Player player = Player.m_localPlayer;
     Vector3 at = player != null ? player.transform.position : Vector3.zero;
+    EnvMan env = EnvMan.instance;
     return new Context
     {
       X = at.x,
       Z = at.z,
+      Day = env != null ? env.GetDayFraction() : 0f,
+      Weather = env != null ? env.GetCurrentEnvironment().m_name : "",
       Interior = player != null && player.InInterior(),
       Ship = player != null && (player.GetControlledShip() != null || player.GetStandingOnShip() != null),
       Teleporting = player != null && player.IsTeleporting(),
@@ -167,7 +170,10 @@ public class Plugin : FentetorModule
     Light[] lights = Object.FindObjectsOfType<Light>().Where(light => light.enabled).ToArray();
     ctx.LightsOn = lights.Length;
     ctx.ShadowLights = lights.Count(light => light.shadows != LightShadows.None);
-    ctx.ParticleSystems = Object.FindObjectsOfType<ParticleSystem>().Length;
+    ParticleSystem[] systems = Object.FindObjectsOfType<ParticleSystem>();
+    ctx.ParticleSystems = systems.Length;
+    ctx.Particles = systems.Sum(ps => ps.particleCount);
+    ctx.BodiesAwake = Object.FindObjectsOfType<Rigidbody>().Count(body => !body.IsSleeping());
     ctx.Plants = Object.FindObjectsOfType<Plant>().Length;
   }
 
@@ -181,10 +187,10 @@ public class Plugin : FentetorModule
     text.Append("\nHeaviest: " + Heaviest(slots.GroupBy(slot => slot.group).Select(group => (group.Key, group.Sum(slot => slot.ms)))));
     text.Append("\nSystems: " + Heaviest(slots.Select(slot => (slot.name, slot.ms))));
     text.Append("\nSlowest mods: " + Heaviest(s.Timers.Select(timer => (Mods[timer.Key].Metadata.Name, timer.Value))));
-    text.Append("\nCounters: " + string.Join(", ", Counters.All.Select(counter => counter.Label + " " + (counter.Time ? $"{s.Counters[counter.Key]:0.00} ms" : $"{s.Counters[counter.Key]:0}"))));
-    text.Append($"\nContext: at {c.X:0}, {c.Z:0}{(c.Biome != "" ? " in " + c.Biome : "")}{(c.Interior ? ", inside" : "")}{(c.Ship ? ", on a ship" : "")}{(c.Teleporting ? ", teleporting" : "")}{(c.Open != "" ? ", open: " + c.Open : "")}; ");
+    text.Append("\nCounters: " + string.Join(", ", Counters.All.Select(counter => counter.Label + " " + (counter.Time ? $"{s.Counters[counter.Key]:0.00} ms (peak {counter.Max:0.00} ms)" : $"{s.Counters[counter.Key]:0} (peak {counter.Max:0})"))));
+    text.Append($"\nContext: at {c.X:0}, {c.Z:0}{(c.Biome != "" ? " in " + c.Biome : "")}{(c.Weather != "" ? $", {c.Weather} at {c.Day:0.00} of the day" : "")}{(c.Interior ? ", inside" : "")}{(c.Ship ? ", on a ship" : "")}{(c.Teleporting ? ", teleporting" : "")}{(c.Open != "" ? ", open: " + c.Open : "")}; ");
     text.Append($"{c.Objects} objects, {c.Pieces} pieces ({c.PiecesNear} near), {c.Characters} characters, {c.Players} players, {c.Ais} creatures, {c.Smoke} smoke puffs, ");
-    text.Append($"{c.LightsOn} lights on ({c.ShadowLights} with shadows), {c.ParticleSystems} particle systems, {c.Plants} plants.");
+    text.Append($"{c.LightsOn} lights on ({c.ShadowLights} with shadows), {c.ParticleSystems} particle systems ({c.Particles} particles), {c.BodiesAwake} bodies awake, {c.Plants} plants.");
     return text.ToString();
   }
 

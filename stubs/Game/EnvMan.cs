@@ -16,6 +16,11 @@ public class EnvMan : MonoBehaviour
     // The sun, and the environment now set; a test sets them.
     public Light m_dirLight;
     public EnvSetup m_currentEnv = new EnvSetup();
+    // The time of day from 0 to 1; a test sets it.
+    public float m_dayFraction;
+
+    public float GetDayFraction() => m_dayFraction;
+    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
 
     // Each frame the game sets the current environment (here as full day).
     public void Update() => SetEnv(m_currentEnv, 1f, 0f, 0f, 0f, Time.deltaTime);

@@ -12,6 +12,9 @@ namespace UnityEngine
         internal Burst[] m_bursts = new Burst[0];
         internal int m_maxParticles = 1000;
 
+        // The particles alive; nothing here emits them, so a test sets the count.
+        public int particleCount { get; set; }
+
         public EmissionModule emission => new EmissionModule(this);
         public MainModule main => new MainModule(this);
 

@@ -23,6 +23,10 @@ namespace UnityEngine
         public Vector3 position { get; set; }
         public Vector3 linearVelocity { get; set; }
 
+        // Asleep when a test says so; nothing here simulates bodies coming to rest.
+        public bool m_sleeping;
+        public bool IsSleeping() => m_sleeping;
+
         // Stand-in bookkeeping, not Unity's: what the forces added so far were, for a test to read.
         public Vector3 LastForce, LastForcePosition, TotalForce;
         public ForceMode LastForceMode;
