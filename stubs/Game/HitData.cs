@@ -33,7 +33,6 @@ public class HitData
     }
 
     public Character GetAttacker() => m_attackerCharacter;
-    public void SetAttacker(Character attacker) => m_attackerCharacter = attacker;
     public HitData Clone() => (HitData)MemberwiseClone();
     public bool CheckToolTier(int minToolTier) => m_toolTier >= minToolTier;
 

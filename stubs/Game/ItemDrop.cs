@@ -1,9 +1,8 @@
-// Stand-in for the game's ItemDrop: an item lying in the world, and the item data it carries.
+// Stand-in for the game's ItemDrop: an item lying in the world, and the item data type that others use.
 using UnityEngine;
 
 public class ItemDrop : MonoBehaviour
 {
-    public ItemData m_itemData = new ItemData();
     public ZNetView m_nview;
 
     public void Awake() { m_nview = GetComponent<ZNetView>(); }

@@ -28,14 +28,10 @@ public class ZDO
     // Destroying a ZDO clears its id, which makes it invalid.
     public bool IsValid() => !m_uid.IsNone();
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 pos) => m_position = pos;
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) => m_rotation = rot;
-    public long GetOwner() => m_owner;
     public void SetOwner(long owner) => m_owner = owner;
-    public bool HasOwner() => m_owner != 0;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 
     public void Set(int hash, int value) => m_ints[hash] = value;

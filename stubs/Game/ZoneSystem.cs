@@ -14,7 +14,6 @@ public class ZoneSystem : MonoBehaviour
     // One kind of location: its prefab, found by the hash m_hash.
     public class ZoneLocation
     {
-        public string m_prefabName = "";
         public int m_hash;
         public SoftReference<GameObject> m_prefab;
     }

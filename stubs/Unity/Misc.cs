@@ -71,7 +71,6 @@ namespace UnityEngine.Scripting
 
         // Kept as set; nothing here collects on its own either way.
         public static Mode GCMode { get; set; } = Mode.Enabled;
-        public static bool isIncremental => true;
 
         static int s_generation;
 

@@ -60,8 +60,5 @@ namespace UnityEngine
     // The sail's cloth.
     public class Cloth : Component { }
 
-    public class Joint : Component
-    {
-        public Rigidbody connectedBody { get; set; }
-    }
+    public class Joint : Component { }
 }

@@ -60,15 +60,5 @@ namespace UnityEngine
                 return new Vector2(r * Mathf.Cos(angle), r * Mathf.Sin(angle));
             }
         }
-
-        // A random direction, at a random distance whose cube is uniform, so points fill the ball evenly.
-        public static Vector3 insideUnitSphere
-        {
-            get
-            {
-                float z = Range(-1f, 1f), angle = value * 2f * Mathf.PI, r = Mathf.Sqrt(1f - z * z);
-                return new Vector3(r * Mathf.Cos(angle), r * Mathf.Sin(angle), z) * (float)Math.Pow(value, 1.0 / 3.0);
-            }
-        }
     }
 }

@@ -46,7 +46,6 @@ namespace UnityEngine
         static Vector3 Divide(Vector3 a, Vector3 b) => new Vector3(Div(a.x, b.x), Div(a.y, b.y), Div(a.z, b.z));
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
 
         public void SetParent(Transform parent) => SetParent(parent, true);
