@@ -108,16 +108,22 @@ public class SpawnerRestoreTests : System.IDisposable
     Assert.Empty(Ghosts);
   }
 
-  // "Ruins": a place and a one-room dungeon; a nest at (2,0,1) on a 50% roll (seed 3: room's, 4: place's).
+  // "Ruins": a place and a one-room dungeon; a nest at (2,0,1) on a 50% roll (seed 3: room's, 4: place's),
+  // or inside a group on that roll.
   [Theory]
-  [InlineData(true, 3, "(22.00, 0.00, -9.00)")]
-  [InlineData(true, 4, "(-19.00, 0.00, 8.00)")]
-  [InlineData(false, 3, null)]
-  public void PlacesAndDungeonsRollTheirOldSpawners(bool on, int seed, string spot)
+  [InlineData(true, 3, "(22.00, 0.00, -9.00)", false)]
+  [InlineData(true, 4, "(-19.00, 0.00, 8.00)", false)]
+  [InlineData(true, 3, "(22.00, 0.00, -9.00)", true)]
+  [InlineData(true, 4, "(-19.00, 0.00, 8.00)", true)]
+  [InlineData(false, 3, null, false)]
+  public void PlacesAndDungeonsRollTheirOldSpawners(bool on, int seed, string spot, bool grouped)
   {
     ZNetView.m_forceDisableInit = true;
     var place = new GameObject("Ruins", typeof(Room));
-    Object.Instantiate(nest, new(2, 0, 1), Turn, place.transform).AddComponent<RandomSpawn>();
+    var group = place.transform;
+    if (grouped) (group = new GameObject("group", typeof(RandomSpawn)).transform).SetParent(place.transform);
+    var kept = Object.Instantiate(nest, new(2, 0, 1), Turn, group);
+    if (!grouped) kept.AddComponent<RandomSpawn>();
     ZNetView.m_forceDisableInit = false;
     var crypt = place.AddComponent<DungeonGenerator>();
     crypt.m_seed = seed;

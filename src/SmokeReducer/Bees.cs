@@ -16,8 +16,10 @@ namespace SmokeReducer
             _hide = config.Bind("Bees", "Hide beehive bees", true,
                 "The swarm of little bees flying around a beehive is not shown, also around other mods' hives (HoneyPlus's apiary and its crystal). The hive makes honey as before.");
             // ApplyAll handles both ways: it hides when on and shows again when off.
-            _hide.SettingChanged += (_, _) => ApplyAll();
+            _hide.SettingChanged += OnChanged;
         }
+
+        private static void OnChanged(object sender, System.EventArgs e) => ApplyAll();
 
         [HarmonyPatch(typeof(Beehive), nameof(Beehive.UpdateBees))]
         [HarmonyPostfix]
@@ -76,6 +78,8 @@ namespace SmokeReducer
         // must not leave the pieces stuck hidden
         internal static void Restore()
         {
+            // Unsubscribed first, so a later change of the setting cannot hide the bees again.
+            if (_hide != null) _hide.SettingChanged -= OnChanged;
             // Nothing to undo if the setting was never bound or never hid anything.
             if (_hide == null || !_hide.Value) return;
             AllModBees(true);

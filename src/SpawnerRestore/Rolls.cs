@@ -116,8 +116,11 @@ namespace SpawnerRestore
 
                     foreach (var view in views)
                     {
-                        // An inactive view was rolled away and was never spawned in the world.
-                        if (!view.gameObject.activeSelf) continue;
+                        // A view that is inactive, or inside a group that is, was rolled away and
+                        // was never spawned in the world.
+                        var t = view.transform;
+                        while (t != go.transform && t.gameObject.activeSelf) t = t.parent;
+                        if (!t.gameObject.activeSelf) continue;
                         int hash = Utils.GetPrefabName(view.gameObject).GetStableHashCode();
                         if (!spawners.Contains(hash)) continue;
                         result.Add(new Ruin
@@ -261,7 +264,9 @@ namespace SpawnerRestore
 
                     foreach (var view in views)
                     {
-                        if (!view.gameObject.activeSelf) continue;
+                        var t = view.transform;
+                        while (t != go.transform && t.gameObject.activeSelf) t = t.parent;
+                        if (!t.gameObject.activeSelf) continue;
                         int hash = Utils.GetPrefabName(view.gameObject).GetStableHashCode();
                         if (!spawners.Contains(hash)) continue;
                         result.Add(new Ruin
