@@ -65,12 +65,12 @@ namespace SpawnerRestore
 
                 // These offsets are read before any transform below is moved, and only when both
                 // the interior and the generator exist.
-                var interiorPos = Vector3.zero;
-                var generatorPos = Vector3.zero;
+                var interiorOffset = Vector3.zero;
+                var generatorOffset = Vector3.zero;
                 if (loc != null && loc.m_interiorTransform && loc.m_generator)
                 {
-                    interiorPos = loc.m_interiorTransform.localPosition;
-                    generatorPos = loc.m_generator.transform.localPosition;
+                    interiorOffset = loc.m_interiorTransform.localPosition;
+                    generatorOffset = loc.m_generator.transform.localPosition;
                 }
 
                 var goRotation = go.transform.rotation;
@@ -100,7 +100,7 @@ namespace SpawnerRestore
 
                         var zonePos = ZoneSystem.GetZonePos(ZoneSystem.GetZone(pos));
                         loc.m_generator.transform.localPosition = Vector3.zero;
-                        var offset = zonePos + interiorPos + generatorPos - pos;
+                        var offset = zonePos + interiorOffset + generatorOffset - pos;
                         var mat = Matrix4x4.Rotate(Quaternion.Inverse(rot)) * Matrix4x4.Translate(offset);
                         Vector3 posOffset = mat.GetColumn(3);
                         posOffset.y = loc.m_interiorTransform.localPosition.y;
@@ -167,7 +167,7 @@ namespace SpawnerRestore
         internal static List<Ruin> InDungeon(DungeonGenerator dungeon, ZDO zdo, HashSet<int> spawners) =>
             InDungeon(dungeon, dungeon.transform.position, dungeon.GetSeed(), zdo, spawners);
 
-        internal static List<Ruin> InDungeon(DungeonGenerator settings, Vector3 at, int seed, ZDO zdo, HashSet<int> spawners)
+        internal static List<Ruin> InDungeon(DungeonGenerator dungeon, Vector3 at, int seed, ZDO zdo, HashSet<int> spawners)
         {
             var result = new List<Ruin>();
             // Without DungeonDB no room can be resolved, so the result is empty.
@@ -178,7 +178,7 @@ namespace SpawnerRestore
                 var data = DungeonDB.instance.GetRoom(placed.Hash);
                 // Rooms missing from the database or without a valid prefab are skipped.
                 if (data == null || !data.m_prefab.IsValid) continue;
-                Room(settings, at, seed, data, placed.Pos, placed.Rot, spawners, result);
+                Room(dungeon, at, seed, data, placed.Pos, placed.Rot, spawners, result);
             }
             return result;
         }

@@ -126,7 +126,7 @@ namespace SpawnerRestore
                 if (zdo == null) continue;
                 var prefab = zdo.GetPrefab();
                 if (Spawners.Contains(prefab)) standing.Add(zdo);
-                else if (prefab == _zoneCtrlHash) { if (Utils.DistanceXZ(zdo.GetPosition(), pos) < range + 64) ruins.AddRange(Read(zdo)); }
+                else if (prefab == _zoneCtrlHash) { if (Utils.DistanceXZ(zdo.GetPosition(), pos) < range + ZoneSystem.c_ZoneSize) ruins.AddRange(Read(zdo)); }
                 else if (_oldOnes.Value && prefab == _proxyHash) { if (Utils.DistanceXZ(zdo.GetPosition(), pos) < range + 80) ruins.AddRange(AtPlace(zdo)); }
                 else if (_oldOnes.Value && Dungeons.Contains(prefab)) { if (Utils.DistanceXZ(zdo.GetPosition(), pos) < range + 150) ruins.AddRange(InDungeon(zdo)); }
             }
