@@ -175,14 +175,14 @@ public class Plugin : FentetorModule
 
     // Depth change per time since the last call. The stored depth and time are updated in the same
     // way as the game's own handling.
-    float num = depth - LastDepth.Invoke(__instance);
-    float num2 = time - LastWaterForceTime.Invoke(__instance);
+    float depthChange = depth - LastDepth.Invoke(__instance);
+    float elapsed = time - LastWaterForceTime.Invoke(__instance);
     LastDepth.Invoke(__instance) = depth;
     LastWaterForceTime.Invoke(__instance) = time;
-    float num3 = num / num2;
+    float depthRate = depthChange / elapsed;
     // Only sinking into the water faster than m_minWaterImpactForce, and spaced by
     // m_minWaterImpactInterval, plays the splash effect.
-    if (num3 <= 0f && Mathf.Abs(num3) > __instance.m_minWaterImpactForce && time - LastImpactTime.Invoke(__instance) > __instance.m_minWaterImpactInterval)
+    if (depthRate <= 0f && Mathf.Abs(depthRate) > __instance.m_minWaterImpactForce && time - LastImpactTime.Invoke(__instance) > __instance.m_minWaterImpactInterval)
     {
       LastImpactTime.Invoke(__instance) = time;
       __instance.m_waterImpactEffect.Create(__instance.transform.position, __instance.transform.rotation, null, 1f);
