@@ -141,8 +141,7 @@ namespace SmokeReducer
                 {
                     // Both ends of a random range are lowered separately, each keeping at least
                     // one.
-                    var range = new ParticleSystem.MinMaxCurve(Fewer(count.constantMin), Fewer(count.constantMax));
-                    return range;
+                    return new ParticleSystem.MinMaxCurve(Fewer(count.constantMin), Fewer(count.constantMax));
                 }
                 // Curve modes are scaled through their multiplier, with no minimum of one.
                 default:

@@ -30,7 +30,7 @@ namespace SmokeReducer
         private void MigrateConfig()
         {
             // The old file name is this GUID with its prefix swapped.
-            string path = System.IO.Path.Combine(BepInEx.Paths.ConfigPath,
+            string path = Path.Combine(Paths.ConfigPath,
                 Guid.Replace("fentetor.valheim.", "welravan.valheim.") + ".cfg");
             // Copies only when the new file is missing and the old one exists, so an existing new
             // file is never overwritten.
