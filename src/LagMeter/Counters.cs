@@ -100,9 +100,8 @@ internal static class Counters
   // The average per frame of one counter, or -1 when it is unknown.
   internal static double Average(string key, int frames)
   {
-    Counter counter;
     // Unknown key or no frames gives -1 instead of dividing by zero. E.g. a sum of 960 ms over 60
     // frames gives 16.
-    return !ByKey.TryGetValue(key, out counter) || frames <= 0 ? -1 : counter.Sum / frames;
+    return !ByKey.TryGetValue(key, out Counter counter) || frames <= 0 ? -1 : counter.Sum / frames;
   }
 }

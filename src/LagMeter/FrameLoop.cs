@@ -36,18 +36,18 @@ namespace LagMeter
             {
                 var phase = phases[p];
                 // A phase with no type is labelled by its index, for example "Phase3".
-                var pn = phase.type != null ? phase.type.Name : "Phase" + p;
+                var phaseName = phase.type != null ? phase.type.Name : "Phase" + p;
                 var list = new List<PlayerLoopSystem>();
                 foreach (var s in phase.subSystemList ?? new PlayerLoopSystem[0])
                 {
                     // Markers already in the loop are skipped, so they never get timing slots of
                     // their own.
                     if (s.type == typeof(Marker)) continue;
-                    var sn = s.type != null ? s.type.Name : "?";
+                    var systemName = s.type != null ? s.type.Name : "?";
                     // Coge la marca de la ranura actual y la mete en la entrada del siguiente subsistema.
-                    list.Add(Mark(Names.Count, p == 0 && list.Count == 0, pn == "FixedUpdate" && list.Count == 0));
-                    Names.Add(pn + "." + sn);
-                    Groups.Add(GroupOf(sn));
+                    list.Add(Mark(Names.Count, p == 0 && list.Count == 0, phaseName == "FixedUpdate" && list.Count == 0));
+                    Names.Add(phaseName + "." + systemName);
+                    Groups.Add(GroupOf(systemName));
                     list.Add(s);
                 }
                 // Al final de la fase se cierra y el tiempo queda fuera; en cambios de escena o scripts de editor
@@ -78,8 +78,7 @@ namespace LagMeter
             {
                 var phase = phases[p];
                 if (phase.subSystemList == null) continue;
-                var sub = phase.subSystemList.Where(s => s.type != typeof(Marker)).ToArray();
-                phase.subSystemList = sub;
+                phase.subSystemList = phase.subSystemList.Where(s => s.type != typeof(Marker)).ToArray();
                 phases[p] = phase;
             }
             loop.subSystemList = phases;

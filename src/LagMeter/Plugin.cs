@@ -211,7 +211,7 @@ public class Plugin : FentetorModule
       from message in new[] { "Update", "FixedUpdate", "LateUpdate" }
       let method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null)
       where method != null && !method.IsAbstract
-      select (MethodBase)method;
+      select method;
 
     static void Prefix(out long __state) => __state = Stopwatch.GetTimestamp();
 
