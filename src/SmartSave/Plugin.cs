@@ -81,7 +81,7 @@ namespace SmartSave
             if (ZNet.instance == null) return false;
             // With too little disk space the timer is pushed back 300 s, so the next try comes
             // later instead of on every frame.
-            if (!ZNet.instance.EnoughDiskSpaceAvailable(out var _)) { __instance.m_saveTimer -= 300f; return false; }
+            if (!ZNet.instance.EnoughDiskSpaceAvailable(out _)) { __instance.m_saveTimer -= 300f; return false; }
             // The timer is reset before the save calls, so the next save counts from now.
             __instance.m_saveTimer = 0f;
             if (_message.Value) Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, "Autosaving...", 0, null);

@@ -423,7 +423,7 @@ namespace VeinMining
         [HarmonyPatch]
         private static class QuietDamageText
         {
-            private static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods()
+            private static IEnumerable<MethodBase> TargetMethods()
             {
                 // Every public overload named ShowText is patched.
                 foreach (var method in typeof(DamageText).GetMethods(BindingFlags.Public | BindingFlags.Instance))
