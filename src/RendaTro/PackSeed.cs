@@ -52,12 +52,12 @@ namespace RendaTro
         /// </summary>
         internal static void Seed(BepInEx.Logging.ManualLogSource log,string config)
         {
-            string seed=Path.Combine(config,"FentetorModpack","seed"),after=Path.Combine(config,"FentetorModpack","seeded.txt");
+            string seed=Path.Combine(config,"FentetorModpack","seed"),record=Path.Combine(config,"FentetorModpack","seeded.txt");
             if(!Directory.Exists(seed)) return;
             // Names match ignoring case, so "A.cfg" and "a.cfg" share one record.
             var written=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
-            if(File.Exists(after))
-                foreach(string line in File.ReadAllLines(after))
+            if(File.Exists(record))
+                foreach(string line in File.ReadAllLines(record))
                 {
                     // Whitespace around the hash would fail every lookup below without being a change.
                     int cut=line.LastIndexOf('\t');
@@ -111,7 +111,7 @@ namespace RendaTro
                 if(read&&Reloader(target)) reread++;
             }
             // The file is rewritten on every pass in sorted order, including the "own" entries.
-            File.WriteAllLines(after,written.OrderBy(p=>p.Key,StringComparer.OrdinalIgnoreCase).Select(p=>p.Key+"\t"+p.Value));
+            File.WriteAllLines(record,written.OrderBy(p=>p.Key,StringComparer.OrdinalIgnoreCase).Select(p=>p.Key+"\t"+p.Value));
             if(applied>0||kept>0) log?.LogInfo($"Modpack settings: {applied} files applied ({reread} read again at once), {kept} kept as the player's own.");
         }
 
