@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
+using BepInEx.Logging;
 using FentetorCore;
 using HarmonyLib;
 using UnityEngine;
-using BepLog = BepInEx.Logging.ManualLogSource;
 
 namespace SoundLevels
 {
@@ -23,7 +23,7 @@ namespace SoundLevels
         private static ConfigEntry<int> _shieldGenerator;
         private static ConfigEntry<int> _portals;
 
-        private static BepLog _log;
+        private static ManualLogSource _log;
         /// <summary>
         /// Each kind's sources are logged once, however many objects of that kind appear.
         /// </summary>
