@@ -12,10 +12,7 @@ namespace FentetorCore
         public readonly string Name, Id, Description;
         public readonly bool DefaultOn, Risky;
 
-        /// <summary>
-        /// x and y are only ever passed null and do nothing.
-        /// </summary>
-        public ModuleInfo(Type type, string name, string id, string description, object x = null, bool defaultOn = true, bool risky = false, object y = null)
+        public ModuleInfo(Type type, string name, string id, string description, bool defaultOn = true, bool risky = false)
         {
             Type = type;
             Name = name;
